@@ -15,6 +15,8 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Jerry.JerryMod), "Jerry", "1.0.0", "Unknown")]
+
 namespace Jerry
 {
     public class JerryMod : MelonMod
