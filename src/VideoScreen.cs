@@ -141,10 +141,10 @@ namespace Jerry
             _player.targetTexture = _texture;
             _player.aspectRatio = VideoAspectRatio.FitInside;
 
-            // If the audio output mode cannot be set, only a warning is logged and setup
-            // continues.
-            try { _player.audioOutputMode = VideoAudioOutputMode.Direct; }
-            catch (Exception e) { _log.Warning("[Jerry] Could not set Direct audio: " + e.Message); }
+            // Sound goes through _audio so its volume applies. If the audio output cannot be
+            // set, only a warning is logged and setup continues.
+            try { _player.audioOutputMode = VideoAudioOutputMode.AudioSource; _player.SetTargetAudioSource(0, _audio); }
+            catch (Exception e) { _log.Warning("[Jerry] Could not set AudioSource output: " + e.Message); }
 
             // Placement is forced once even when following is off, so a screen that does not
             // follow still appears in front of the face when it spawns.
@@ -156,7 +156,7 @@ namespace Jerry
 
         /// <summary>
         /// Second and last preparation attempt, with a new deadline; if setting it up throws, the
-        /// screen is marked failed, which makes Tick return early.
+        /// screen is marked failed and finished, so the owner disposes it.
         /// </summary>
         private void RetryWithPlainPath()
         {
@@ -173,6 +173,7 @@ namespace Jerry
             {
                 _log.Warning("[Jerry] Retry failed: " + e.Message);
                 _failed = true;
+                Finished = true;
             }
         }
 

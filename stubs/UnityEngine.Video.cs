@@ -4,6 +4,7 @@
  * its MP4/QuickTime movie header. Once played, time follows the game clock.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
@@ -12,12 +13,13 @@ namespace UnityEngine.Video
     public enum VideoSource { Url }
     public enum VideoRenderMode { RenderTexture }
     public enum VideoAspectRatio { FitInside }
-    public enum VideoAudioOutputMode { Direct }
+    public enum VideoAudioOutputMode { Direct, AudioSource }
 
     public class VideoPlayer : Component
     {
         private bool _playing;
         private float _playedAt;
+        private readonly Dictionary<ushort, AudioSource> _targetAudio = new Dictionary<ushort, AudioSource>();
 
         public VideoSource source { get; set; }
         public string url { get; set; }
@@ -50,6 +52,13 @@ namespace UnityEngine.Video
             if (!File.Exists(path) || new FileInfo(path).Length == 0) return;
             length = ReadLength(path);
             isPrepared = true;
+        }
+
+        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { _targetAudio[trackIndex] = source; }
+
+        public AudioSource GetTargetAudioSource(ushort trackIndex)
+        {
+            return _targetAudio.TryGetValue(trackIndex, out AudioSource source) ? source : null;
         }
 
         public void Play()

@@ -2,6 +2,7 @@ using System.IO;
 using BoneLib.BoneMenu;
 using MelonLoader;
 using UnityEngine;
+using UnityEngine.Video;
 using Xunit;
 
 namespace Jerry.Tests
@@ -85,7 +86,11 @@ namespace Jerry.Tests
                 var texture = Game.Field<RenderTexture>(game.Screen, "_texture");
                 Near(new Vector3(0f, 0f, 2f), root.transform.position);
                 Assert.Equal(0.8f / 320f, root.transform.localScale.x, 6);
-                Assert.Equal(0.5f, Game.Field<AudioSource>(game.Screen, "_audio").volume);
+                var audio = Game.Field<AudioSource>(game.Screen, "_audio");
+                var player = Game.Field<VideoPlayer>(game.Screen, "_player");
+                Assert.Equal(0.5f, audio.volume);
+                Assert.Equal(VideoAudioOutputMode.AudioSource, player.audioOutputMode);
+                Assert.Same(audio, player.GetTargetAudioSource(0));
 
                 game.Run(2f);
                 Assert.InRange(game.Times("ended.")[0] - game.Times("playing.")[0], 0.9f, 1.2f);
