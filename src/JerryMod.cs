@@ -144,8 +144,8 @@ namespace Jerry
             {
                 // The first play after load or after turning on comes 8 to 15 seconds in; later
                 // plays use the configured range.
-                float d = _playedOnce ? RollDelay() : FirstDelay();
-                _nextPlayAt = Time.time + d;
+                float delay = _playedOnce ? RollDelay() : FirstDelay();
+                _nextPlayAt = Time.time + delay;
                 _scheduled = true;
             }
 
