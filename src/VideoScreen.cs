@@ -298,12 +298,11 @@ namespace Jerry
             if (_root == null || _failed) return;
             if (!_follow && !immediate) return;
 
-            Transform head = _head;
-            if (head == null) return;
+            if (_head == null) return;
 
-            Vector3 want = head.position + head.forward * _distance;
+            Vector3 want = _head.position + _head.forward * _distance;
             _root.transform.position = want;
-            _root.transform.rotation = Quaternion.LookRotation(want - head.position, Vector3.up);
+            _root.transform.rotation = Quaternion.LookRotation(want - _head.position, Vector3.up);
         }
 
         /// <summary>
